@@ -26,7 +26,7 @@ namespace Belriro.Common.Managers.Telemetry
     internal static class TelemetryManager
     {
         public const string EndpointUrl = "https://mods-telemetry.example/";
-        private static readonly ManualLogSource _logger = Logger.CreateLogSource("TelemetryManager");
+        private static readonly ManualLogSource _logger = BepInEx.Logging.Logger.CreateLogSource("TelemetryManager");
 
         /// <summary>
         /// AppDomain data is shared by every loaded copy of this class. Whichever copy sets a key
@@ -1403,6 +1403,7 @@ namespace Belriro.Common.Managers.Telemetry
         public static void SendEventsAsync(List<TelemetryEvent> events)
         {
             if (events == null || events.Count == 0) return;
+            string url = Environment.GetEnvironmentVariable("BELRIRO_TELEMETRY_URL") is { Length: > 0 } configuredUrl ? configuredUrl : EndpointUrl;
             // Read once, so every batch in this call carries the same client id.
             string cid = GetClientId();
 
@@ -1415,7 +1416,7 @@ namespace Belriro.Common.Managers.Telemetry
                 EnsureRunnerSpawned();
                 if (TelemetryRunner.Instance != null)
                 {
-                    TelemetryRunner.Instance.PostPayload(EndpointUrl, payload);
+                    TelemetryRunner.Instance.PostPayload(url, payload);
                 }
                 else
                 {
@@ -1425,7 +1426,7 @@ namespace Belriro.Common.Managers.Telemetry
                         {
                             using (var content = new StringContent(payload, Encoding.UTF8, "application/json"))
                             {
-                                var response = await _httpClient.PostAsync(EndpointUrl, content);
+                                var response = await _httpClient.PostAsync(url, content);
                                 if (response.IsSuccessStatusCode)
                                 {
                                     _logger.LogDebug($"Telemetry events posted via fallback HttpClient (HTTP {(int)response.StatusCode}).");
