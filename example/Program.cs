@@ -42,10 +42,13 @@ internal static class Program
         }
         RunFor(1f);
 
-        Console.WriteLine("[Host] The local player spawns.");
-        var player = new GameObject("Player").AddComponent<Player>();
-        Player.m_localPlayer = player;
-        player.OnSpawned();
+        if (!Application.isBatchMode)
+        {
+            Console.WriteLine("[Host] The local player spawns.");
+            var player = new GameObject("Player").AddComponent<Player>();
+            Player.m_localPlayer = player;
+            player.OnSpawned();
+        }
         RunFor(5f);
         Console.WriteLine("[Host] The game stops.");
     }

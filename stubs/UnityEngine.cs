@@ -64,7 +64,7 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour owner;
         internal readonly IEnumerator routine;
-        internal float resumeAt;
+        internal double resumeAt;
         internal AsyncOperation waitingOn;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
@@ -264,8 +264,11 @@ namespace UnityEngine
         private static string _pressedButton;
         private static string _lastDrawn = string.Empty;
 
+        // Frames add up their seconds with rounding, so a wait is over within this much of its end.
+        private const double TimeTolerance = 1e-6;
+
         /// <summary>Simulated seconds since the engine started.</summary>
-        public static float time { get; private set; }
+        public static double time { get; private set; }
 
         /// <summary>What the GUI drew in the last frame, one "Kind: text" item a call.</summary>
         public static IReadOnlyList<string> Drawn { get; private set; } = Array.Empty<string>();
@@ -366,7 +369,7 @@ namespace UnityEngine
             foreach (var coroutine in due)
             {
                 var ownerGone = coroutine.owner.destroyed || !coroutine.owner.gameObject.activeInHierarchy;
-                if (!ownerGone && (time < coroutine.resumeAt || coroutine.waitingOn is { isDone: false })) continue;
+                if (!ownerGone && (time + TimeTolerance < coroutine.resumeAt || coroutine.waitingOn is { isDone: false })) continue;
                 if (ownerGone || !Step(coroutine)) lock (Coroutines) Coroutines.Remove(coroutine);
             }
         }
