@@ -30,7 +30,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -66,8 +65,7 @@ namespace BepInEx.Bootstrap
             var info = new PluginInfo { Metadata = metadata };
             PluginInfos[metadata.GUID] = info;
             if (_managerObject == null) _managerObject = new GameObject("BepInEx_Manager");
-            info.Instance = (BaseUnityPlugin)_managerObject.AddComponent(pluginType);
-            return info.Instance;
+            return (BaseUnityPlugin)_managerObject.AddComponent(pluginType);
         }
     }
 }
@@ -112,7 +110,6 @@ namespace BepInEx.Logging
         }
 
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
     }

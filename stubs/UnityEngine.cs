@@ -106,7 +106,6 @@ namespace UnityEngine
         {
             var component = (Component)Activator.CreateInstance(componentType, nonPublic: true);
             component.gameObject = this;
-            component.name = name;
             lock (components) components.Add(component);
             EngineHost.Invoke(component, "Awake");
             return component;

@@ -30,8 +30,6 @@ namespace UnityEngine.Networking
 
         public string error { get; private set; }
 
-        public long responseCode { get; private set; }
-
         /// <summary>A POST whose body is postData as raw UTF-8, sent with the given Content-Type.</summary>
         public static UnityWebRequest Post(string uri, string postData, string contentType) =>
             new(new HttpRequestMessage(HttpMethod.Post, uri) { Content = new StringContent(postData, Encoding.UTF8, contentType) });
@@ -44,9 +42,8 @@ namespace UnityEngine.Networking
                 try
                 {
                     using var response = await Client.SendAsync(_request);
-                    responseCode = (long)response.StatusCode;
                     result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
-                    error = response.IsSuccessStatusCode ? null : $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                    error = response.IsSuccessStatusCode ? null : $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}";
                 }
                 catch (Exception ex)
                 {
