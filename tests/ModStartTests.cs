@@ -67,8 +67,9 @@ public class ModStartTests : TestHost
     [Fact]
     public void LogLevelAndLoggingEnabledFilterLines()
     {
-        Load<AlphaMod>();
+        var mod = Load<AlphaMod>();
         var log = LogManager.GetLogger("Filter");
+        Assert.Same(log, LogManager.GetLogger("Filter"));
 
         ConfigSyncBase.LogLevel.Value = LogLevel.Warning;
         log.Debug("d1");
@@ -80,11 +81,15 @@ public class ModStartTests : TestHost
         ConfigSyncBase.LoggingEnabled.Value = false;
         log.Fatal("f2");
         log.Message("m2");
+        UnityEngine.Object.Destroy(mod);
+        EngineHost.Tick();
+        log.Message("m3");
 
         var output = Output.ToString();
         Assert.DoesNotContain("d1", output);
         Assert.DoesNotContain("i1", output);
         Assert.DoesNotContain("f2", output);
+        Assert.DoesNotContain("m3", output);
         foreach (var line in new[] { "[Warning: Filter]", "w1", "[Error: Filter]", "e1", "[Fatal: Filter]", "f1", "[Message: Filter]", "m1", "m2" })
             Assert.Contains(line, output);
     }
@@ -92,10 +97,13 @@ public class ModStartTests : TestHost
     [Fact]
     public void TelemetrySettingsSyncEveryModConfigAndFallBackToPrefs()
     {
-        Assert.False(TelemetryManager.IsEnabled);
-        Assert.True(TelemetryManager.IsErrorReportingEnabled);
         Load<AlphaMod>();
         Load<BetaMod>();
+        var (telemetry, errorReports) = (ConfigSyncBase.EnableAnonymousTelemetry, ConfigSyncBase.SendErrorReports);
+        (ConfigSyncBase.EnableAnonymousTelemetry, ConfigSyncBase.SendErrorReports) = (null, null);
+        Assert.False(TelemetryManager.IsEnabled);
+        Assert.True(TelemetryManager.IsErrorReportingEnabled);
+        (ConfigSyncBase.EnableAnonymousTelemetry, ConfigSyncBase.SendErrorReports) = (telemetry, errorReports);
 
         TelemetryManager.IsEnabled = true;
         TelemetryManager.IsErrorReportingEnabled = false;
@@ -107,8 +115,7 @@ public class ModStartTests : TestHost
             Assert.Contains("SendErrorReports = false", config);
         }
         Assert.Equal(1, PlayerPrefs.GetInt("Belriro_Telemetry_OptIn"));
-        ConfigSyncBase.EnableAnonymousTelemetry = null;
-        ConfigSyncBase.SendErrorReports = null;
+        (ConfigSyncBase.EnableAnonymousTelemetry, ConfigSyncBase.SendErrorReports) = (null, null);
         Assert.True(TelemetryManager.IsEnabled);
         Assert.False(TelemetryManager.IsErrorReportingEnabled);
     }
@@ -116,6 +123,7 @@ public class ModStartTests : TestHost
     [Fact]
     public void ClientIdOutlivesARestart()
     {
+        Load<AlphaMod>();
         var id = TelemetryManager.GetClientId();
         Assert.True(Guid.TryParse(id, out _));
 

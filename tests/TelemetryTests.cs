@@ -131,6 +131,7 @@ public class TelemetryTests : TestHost
     [Fact]
     public void SixtyEventsGoOutInBatchesOf25UnderOneClientId()
     {
+        Load<AlphaMod>();
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
