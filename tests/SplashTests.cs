@@ -1,4 +1,5 @@
 using System.Linq;
+using Belriro.Common.Abstractions;
 using Belriro.Common.Managers.Splash;
 using Belriro.Common.Managers.Telemetry;
 using UnityEngine;
@@ -28,6 +29,23 @@ public class SplashTests : TestHost
         RunFrames(2);
         Assert.Empty(EngineHost.Drawn);
         Assert.Null(GameObject.Find("_BelriroSplashModal"));
+    }
+
+    [Fact]
+    public void UnloadedModGetsNoSplash()
+    {
+        Load<AlphaMod>();
+        var beta = Load<BetaMod>();
+        var plugins = BelriroModBase.GetSharedActivePlugins();
+        lock (plugins) plugins.Remove(beta);
+        Object.Destroy(beta);
+        WakeMainMenu();
+
+        Assert.True(RunUntil(() => EngineHost.Drawn.Contains(CloseButton)));
+        Assert.Contains("Label: Test Alpha v1.2.0", EngineHost.Drawn);
+        EngineHost.PressButton(SplashModalComponent.CloseButtonLabel);
+        RunFrames(2);
+        Assert.Empty(EngineHost.Drawn);
     }
 
     [Fact]

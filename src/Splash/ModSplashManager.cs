@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using Belriro.Common.Abstractions;
+using BepInEx;
 using BepInEx.Logging;
 using UnityEngine;
 
@@ -30,19 +32,22 @@ internal static class ModSplashManager
         _runner = runnerObject.AddComponent<SplashStartupRunner>();
     }
 
-    /// <summary>Queues one splash for each registered mod on a new modal and shows the first.</summary>
+    /// <summary>Queues one splash for each registered mod still in the shared active list on a new modal and shows the first.</summary>
     public static void CheckAndQueueStartupSplashes()
     {
-        if (_dossiers.Count == 0) return;
+        var plugins = BelriroModBase.GetSharedActivePlugins();
+        List<ModSplashDossier> active;
+        lock (plugins) active = _dossiers.FindAll(dossier => plugins.Contains(dossier.PluginInfo as BaseUnityPlugin));
+        if (active.Count == 0) return;
 
         var modalObject = new GameObject("_BelriroSplashModal");
         Object.DontDestroyOnLoad(modalObject);
         var modal = modalObject.AddComponent<SplashModalComponent>();
-        foreach (var dossier in _dossiers)
+        foreach (var dossier in active)
         {
             modal.Enqueue(dossier);
         }
-        Logger.LogDebug($"Queued {_dossiers.Count} startup splash(es).");
+        Logger.LogDebug($"Queued {active.Count} startup splash(es).");
         modal.ShowNext();
     }
 }
