@@ -211,17 +211,21 @@ namespace Belriro.Common.Managers.Telemetry
         /// <summary>
         /// The registry lives in AppDomain data so every copy of this class sees the same list.
         /// Entries are plain string dictionaries so any copy can read them, whichever assembly
-        /// created them. Callers lock the list instance itself before reading or writing.
+        /// created them. Callers lock the list instance itself before reading or writing. The list is
+        /// looked up and created under a lock on the AppDomain, which every copy shares.
         /// </summary>
         public static List<Dictionary<string, string>> GetSharedEntries()
         {
-            var entries = AppDomain.CurrentDomain.GetData(AppDomainRegistryKey) as List<Dictionary<string, string>>;
-            if (entries == null)
+            lock (AppDomain.CurrentDomain)
             {
-                entries = new List<Dictionary<string, string>>();
-                AppDomain.CurrentDomain.SetData(AppDomainRegistryKey, entries);
+                var entries = AppDomain.CurrentDomain.GetData(AppDomainRegistryKey) as List<Dictionary<string, string>>;
+                if (entries == null)
+                {
+                    entries = new List<Dictionary<string, string>>();
+                    AppDomain.CurrentDomain.SetData(AppDomainRegistryKey, entries);
+                }
+                return entries;
             }
-            return entries;
         }
 
         /// <summary>
@@ -1426,7 +1430,7 @@ namespace Belriro.Common.Managers.Telemetry
                         {
                             using (var content = new StringContent(payload, Encoding.UTF8, "application/json"))
                             {
-                                var response = await _httpClient.PostAsync(url, content);
+                                using var response = await _httpClient.PostAsync(url, content);
                                 if (response.IsSuccessStatusCode)
                                 {
                                     _logger.LogDebug($"Telemetry events posted via fallback HttpClient (HTTP {(int)response.StatusCode}).");
@@ -1501,16 +1505,17 @@ namespace Belriro.Common.Managers.Telemetry
 
         /// <summary>
         /// Backslashes are escaped first, so the backslashes added for quotes and control
-        /// characters are not doubled. Null or empty input gives an empty string.
+        /// characters are not doubled. Other control characters become \u00XX escapes. Null or empty
+        /// input gives an empty string.
         /// </summary>
         private static string EscapeJson(string s)
         {
             if (string.IsNullOrEmpty(s)) return string.Empty;
-            return s.Replace("\\", "\\\\")
+            return Regex.Replace(s.Replace("\\", "\\\\")
                     .Replace("\"", "\\\"")
                     .Replace("\n", "\\n")
                     .Replace("\r", "\\r")
-                    .Replace("\t", "\\t");
+                    .Replace("\t", "\\t"), @"[\x00-\x1f]", match => $"\\u{(int)match.Value[0]:x4}");
         }
     }
 }
