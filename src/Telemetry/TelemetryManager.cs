@@ -829,11 +829,6 @@ namespace Belriro.Common.Managers.Telemetry
         {
             try
             {
-                const string managerTypeName = SplashManagerTypeName;
-                const string runnerTypeName = SplashRunnerTypeName;
-                const string modalTypeName = SplashModalTypeName;
-                const string telemetryTypeName = TelemetryManagerTypeName;
-
                 List<BaseUnityPlugin> pluginSnapshot;
                 // The lock object is the shared list instance itself, and it is copied so the scan
                 // runs without holding the lock.
@@ -862,10 +857,10 @@ namespace Belriro.Common.Managers.Telemetry
                     if (offenderSummary != null) break;
 
                     var targetTypes = new List<Type>();
-                    var managerType = assembly.GetType(managerTypeName, false);
-                    var runnerType = assembly.GetType(runnerTypeName, false);
-                    var modalType = assembly.GetType(modalTypeName, false);
-                    var telemetryManagerType = assembly.GetType(telemetryTypeName, false);
+                    var managerType = assembly.GetType(SplashManagerTypeName, false);
+                    var runnerType = assembly.GetType(SplashRunnerTypeName, false);
+                    var modalType = assembly.GetType(SplashModalTypeName, false);
+                    var telemetryManagerType = assembly.GetType(TelemetryManagerTypeName, false);
 
                     if (managerType != null) targetTypes.Add(managerType);
                     if (runnerType != null)
