@@ -868,10 +868,10 @@ namespace Belriro.Common.Managers.Telemetry
                         targetTypes.Add(runnerType);
                         // Nested types of the runner are scanned too, since their declared methods
                         // are not returned by GetMethods on the outer type.
-                        var runnerMethods = runnerType.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic);
-                        for (int i = 0; i < runnerMethods.Length; i++)
+                        var nestedTypes = runnerType.GetNestedTypes(NestedTypeFlags);
+                        for (int i = 0; i < nestedTypes.Length; i++)
                         {
-                            targetTypes.Add(runnerMethods[i]);
+                            targetTypes.Add(nestedTypes[i]);
                         }
                     }
                     if (modalType != null) targetTypes.Add(modalType);
@@ -1105,10 +1105,10 @@ namespace Belriro.Common.Managers.Telemetry
                     if (runnerType != null)
                     {
                         targetTypes.Add(runnerType);
-                        var runnerMethods = runnerType.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic);
-                        for (int i = 0; i < runnerMethods.Length; i++)
+                        var nestedTypes = runnerType.GetNestedTypes(NestedTypeFlags);
+                        for (int i = 0; i < nestedTypes.Length; i++)
                         {
-                            targetTypes.Add(runnerMethods[i]);
+                            targetTypes.Add(nestedTypes[i]);
                         }
                     }
                     if (modalType != null) targetTypes.Add(modalType);
