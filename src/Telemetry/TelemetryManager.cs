@@ -978,9 +978,9 @@ namespace Belriro.Common.Managers.Telemetry
 
                     try
                     {
-                        foreach (var patchEntry in Harmony.GetAllPatchedMethods())
+                        foreach (var patchedMethod in Harmony.GetAllPatchedMethods())
                         {
-                            var patchInfo = Harmony.GetPatchInfo(patchEntry);
+                            var patchInfo = Harmony.GetPatchInfo(patchedMethod);
                             if (patchInfo != null)
                             {
                                 var allPatches = new List<Patch>();
@@ -1004,9 +1004,9 @@ namespace Belriro.Common.Managers.Telemetry
                             }
                         }
                     }
-                    catch (Exception eh)
+                    catch (Exception ex)
                     {
-                        _logger.LogWarning($"Failed enumerating Harmony patches during incompatibility unload: {eh.Message}");
+                        _logger.LogWarning($"Failed enumerating Harmony patches during incompatibility unload: {ex.Message}");
                     }
 
                     foreach (var guid in belriroGuids)
@@ -1017,9 +1017,9 @@ namespace Belriro.Common.Managers.Telemetry
                             // A failure for one id is logged and the rest still run.
                             Harmony.UnpatchID(guid);
                         }
-                        catch (Exception un)
+                        catch (Exception ex)
                         {
-                            _logger.LogWarning($"Failed unpatching [{guid}] during incompatibility unload: {un.Message}");
+                            _logger.LogWarning($"Failed unpatching [{guid}] during incompatibility unload: {ex.Message}");
                         }
                     }
 
@@ -1170,9 +1170,9 @@ namespace Belriro.Common.Managers.Telemetry
 
                     try
                     {
-                        foreach (var patchEntry in Harmony.GetAllPatchedMethods())
+                        foreach (var patchedMethod in Harmony.GetAllPatchedMethods())
                         {
-                            var patchInfo = Harmony.GetPatchInfo(patchEntry);
+                            var patchInfo = Harmony.GetPatchInfo(patchedMethod);
                             if (patchInfo != null)
                             {
                                 var allPatches = new List<Patch>();
@@ -1196,9 +1196,9 @@ namespace Belriro.Common.Managers.Telemetry
                             }
                         }
                     }
-                    catch (Exception eh)
+                    catch (Exception ex)
                     {
-                        _logger.LogWarning($"Failed enumerating Harmony patches during incompatibility unload: {eh.Message}");
+                        _logger.LogWarning($"Failed enumerating Harmony patches during incompatibility unload: {ex.Message}");
                     }
 
                     foreach (var guid in belriroGuids)
@@ -1207,9 +1207,9 @@ namespace Belriro.Common.Managers.Telemetry
                         {
                             Harmony.UnpatchID(guid);
                         }
-                        catch (Exception un)
+                        catch (Exception ex)
                         {
-                            _logger.LogWarning($"Failed unpatching [{guid}] during incompatibility unload: {un.Message}");
+                            _logger.LogWarning($"Failed unpatching [{guid}] during incompatibility unload: {ex.Message}");
                         }
                     }
 
