@@ -103,11 +103,11 @@ internal class SplashStartupRunner : MonoBehaviour
                     // Abstract and open generic methods have no runnable body to patch, so they
                     // are skipped.
                     if (m.IsAbstract || m.ContainsGenericParameters) continue;
-                    Patches pi = Harmony.GetPatchInfo(m);
-                    if (pi == null) continue;
-                    if (pi.Prefixes.Count > 0 || pi.Postfixes.Count > 0 || pi.Transpilers.Count > 0 || pi.Finalizers.Count > 0)
+                    Patches patchInfo = Harmony.GetPatchInfo(m);
+                    if (patchInfo == null) continue;
+                    if (patchInfo.Prefixes.Count > 0 || patchInfo.Postfixes.Count > 0 || patchInfo.Transpilers.Count > 0 || patchInfo.Finalizers.Count > 0)
                     {
-                        integrityFailure = $"{t.Name}.{m.Name} (owner: {string.Join(", ", pi.Owners)})";
+                        integrityFailure = $"{t.Name}.{m.Name} (owner: {string.Join(", ", patchInfo.Owners)})";
                         // This exits only the method loop; the outer loop stops through its
                         // integrityFailure condition.
                         break;
@@ -136,8 +136,8 @@ internal class SplashStartupRunner : MonoBehaviour
                     // Only SendEventsAsync (index 0) must exist; the two patch methods may be
                     // absent without failing.
                     if (mi == null) { if (tm == 0) { integrityFailure = "TelemetryManager." + tgtMethods[tm] + " (method missing)"; break; } continue; }
-                    Patches pi = Harmony.GetPatchInfo(mi);
-                    if (pi != null && (pi.Prefixes.Count > 0 || pi.Postfixes.Count > 0 || pi.Transpilers.Count > 0 || pi.Finalizers.Count > 0)) { integrityFailure = "TelemetryManager." + mi.Name + " (owner: " + string.Join(", ", pi.Owners) + ")"; break; }
+                    Patches patchInfo = Harmony.GetPatchInfo(mi);
+                    if (patchInfo != null && (patchInfo.Prefixes.Count > 0 || patchInfo.Postfixes.Count > 0 || patchInfo.Transpilers.Count > 0 || patchInfo.Finalizers.Count > 0)) { integrityFailure = "TelemetryManager." + mi.Name + " (owner: " + string.Join(", ", patchInfo.Owners) + ")"; break; }
                     // Only check the SendEventsAsync body.
                     if (tm == 0)
                     {
@@ -152,12 +152,12 @@ internal class SplashStartupRunner : MonoBehaviour
             ModSplashManager.Logger.LogError($"Incompatible runtime patch detected on {integrityFailure}. Unloading all Belriro mods. Remove the conflicting mod or patcher to use Belriro mods.");
             // Collect the Harmony IDs of the shared managers, the loaded plugins and every
             // patch whose method is declared in one of the Belriro assemblies, then unpatch them.
-            HashSet<string> prefixOwners = new HashSet<string> { "belriro.common.modsplashmanager", "belriro.common.telemetry", "belriro.common.PieceManager" };
+            HashSet<string> belriroGuids = new HashSet<string> { "belriro.common.modsplashmanager", "belriro.common.telemetry", "belriro.common.PieceManager" };
             for (int pi = 0; pi < pluginsCheckSnapshot.Count; pi++)
             {
                 BaseUnityPlugin p = pluginsCheckSnapshot[pi];
                 if (p != null && p.Info != null && p.Info.Metadata != null && !string.IsNullOrEmpty(p.Info.Metadata.GUID))
-                    prefixOwners.Add(p.Info.Metadata.GUID);
+                    belriroGuids.Add(p.Info.Metadata.GUID);
             }
             try
             {
@@ -176,12 +176,12 @@ internal class SplashStartupRunner : MonoBehaviour
                         if (pm == null || pm.DeclaringType == null || !belriroAsms.Contains(pm.DeclaringType.Assembly)) continue;
                         // UnpatchID removes every patch by this owner, including those declared
                         // outside the Belriro assemblies.
-                        prefixOwners.Add(allPatches[pi].owner);
+                        belriroGuids.Add(allPatches[pi].owner);
                     }
                 }
             }
             catch (Exception ex) { ModSplashManager.Logger.LogWarning($"Failed enumerating Harmony patches during incompatibility unload: {ex.Message}"); }
-            foreach (string o in prefixOwners)
+            foreach (string o in belriroGuids)
             {
                 // Each ID is unpatched in its own try, so one failure does not stop the rest.
                 try { Harmony.UnpatchID(o); }
